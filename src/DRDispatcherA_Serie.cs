@@ -8,6 +8,7 @@ using DRAVEVIO.PCM.PCMInterfaces;
 using DRAVEVIO.PCM.Data.EnumTypes;
 using DRAVEVIO.PCM.Utility.Logging;
 using DRAVEVIO.PCM.Utility;
+using DRAVEVIO.FI.DRCommDispatcherBase_2_0;
 
 namespace DRAVEVIO.PCM.DRCON
 {
