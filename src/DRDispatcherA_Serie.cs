@@ -98,6 +98,8 @@ namespace DRAVEVIO.PCM.DRCON
 		{
 			this.State = state;
 			cw = state.CommunicationWrapper;
+			comtrade = new COMTRADEData();
+			comtrade.COMTRADEDataFileType = DataFileType.DAT;
 			return readInformation();
 		}
 
@@ -216,6 +218,7 @@ namespace DRAVEVIO.PCM.DRCON
 			this.State = state;
 			cw = state.CommunicationWrapper;
 			DeleteRecordings(alRecordingIds);
+			sendReadyEvent(DRJobStatus.OK);
 		}
 
 		/// <summary>
@@ -562,8 +565,8 @@ namespace DRAVEVIO.PCM.DRCON
 			
 				
 			// The handler is called directly, not from a job, so comtrade and the channel counts
-			// are filled from parameterTable. comtrade must already exist, which is the case after
-			// UploadIEDRecordings creates it.
+			// are filled from parameterTable. comtrade is created by GetAvailableRecordingsData
+			// and by UploadIEDRecordings before this runs.
 			readInformationReady(ParameterJobStatus.Finished, new PCMParameterDescription[]  {});	
 			recInfo.TrigDateTime = comtrade.TriggerPointTimeStamp.ToString();
 			  
@@ -846,7 +849,7 @@ namespace DRAVEVIO.PCM.DRCON
 				// stays -1 when nothing matches, and the comtrade fields are then left untouched.
 				for(i = 15; i > -1; i--)
 				{
-					if(((checkwrd & dataChannels) >> i) != 0x0000)
+					if((((checkwrd & dataChannels) >> i) & 0x0001) != 0x0000)
 					{
 						if(i <= 3)
 						{
@@ -1312,7 +1315,7 @@ namespace DRAVEVIO.PCM.DRCON
 		{
 			if(status == ParameterJobStatus.JobDone)
 			{
-				sendStatus(DRJobStatus.Idle);
+				sendStatus(DRJobStatus.OK);
 			}
 
 			else
