@@ -39,9 +39,15 @@ namespace DRAVEVIO.PCM.DRCON.Tests
 		private IPCMDRDispatcher dispatcher = new DRCommDispatcherASerie();
 		private int deleteEvents, triggerEvents;
 
+		public DispatcherTests()
+		{
+			dispatcher.onDeleteRecording += nso => deleteEvents++;
+			dispatcher.OnExecuteManualTrig += nso => triggerEvents++;
+		}
+
 		//------------------------------------------------------------------
 		// connect() - the relay (less the parameter dropped, plus the lines added) behind an
-		// IED of a host tree, and the dispatcher's events counted
+		// IED of a host tree
 		//------------------------------------------------------------------
 		private void connect(string dropped, params string[] added)
 		{
@@ -51,8 +57,6 @@ namespace DRAVEVIO.PCM.DRCON.Tests
 			NavigatorObject substation = new NavigatorObject("Substation", DataStructureObjectType.SUBSTATION, null, kernel, null);
 			NavigatorObject unit = new NavigatorObject("Unit 7", DataStructureObjectType.StationUnit, substation, kernel, null);
 			ied = new NavigatorObject("Relay 3", DataStructureObjectType.IED, unit, kernel, relay);
-			dispatcher.onDeleteRecording += nso => deleteEvents++;
-			dispatcher.OnExecuteManualTrig += nso => triggerEvents++;
 		}
 
 		[Fact]
