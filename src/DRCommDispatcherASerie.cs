@@ -336,10 +336,10 @@ namespace DRAVEVIO.PCM.DRCON
 			{
 				//	Recording saved, start Deleting the files
 				new PCMToolMessage("Saving of file succeeded. Starting to delete the recording from IED.", Category.Comment);
-				// After a successful save, the recording is removed from the relay by starting a
-				// new delete job. That job replaces drJobType with DeleteRecordingsNext, so the
-				// upload's ready callback is then treated as a delete.
-				DeleteRecordings( state.NavigatorStructureObject );
+				// After a successful save, the recording is removed from the relay within the
+				// upload's session. drJobType stays as the upload set it, so the upload's ready
+				// callback tells the upload subscriber.
+				activeDRDispatcher.DeleteRecordings( state );
 			}
 			// Check if saving failed
 			if( status == DRJobStatus.ErrorReadingFile )
@@ -448,14 +448,17 @@ namespace DRAVEVIO.PCM.DRCON
 					// Start communication with the selected object.
 					state.NavigatorStructureObject = nsoSelectedObject;
 					// Each synchronous query opens its own session and closes it before returning.
-					// endSessionCalled is left unchanged because the session is already closed.
+					// If the query throws, the session stays marked open, and the next
+					// setupCommunication closes it.
 					state.CommunicationWrapper.BeginSession(nsoSelectedObject, "127.0.0.1", "DRCommDispatcher", user);
 
 					// We're ready to get the number of recordings now.
+					this.endSessionCalled = false;
 					numberOfRecordings = activeDRDispatcher.GetNumberOfRecordings(state,ref boolPossiblyMore);
 
 					// End communication session here.
 					state.CommunicationWrapper.EndSession();
+					endSessionCalled = true;
 				}
 				catch(System.Exception exc)
 				{
@@ -463,8 +466,6 @@ namespace DRAVEVIO.PCM.DRCON
 				}
 			}
 
-			// If the query throws, the catch rethrows without closing the session, and
-			// endSessionCalled still shows the previous value.
 			return numberOfRecordings;
 		}
 		
@@ -491,10 +492,12 @@ namespace DRAVEVIO.PCM.DRCON
 					state.CommunicationWrapper.BeginSession(nsoSelectedObject, "127.0.0.1", "DRCommDispatcher", user);
 
 					// We're ready to get the information now.
+					this.endSessionCalled = false;
 					recordingsInfo = activeDRDispatcher.GetAvailableRecordingsData(state);
 
 					// End communication session here.
 					state.CommunicationWrapper.EndSession();
+					endSessionCalled = true;
 				}
 				catch(System.Exception exc)
 				{
@@ -664,12 +667,8 @@ namespace DRAVEVIO.PCM.DRCON
 					// Check user input
 					if (( strSavePath != null )&& (!strSavePath.Equals("")))
 					{
-						// GetAttributes throws when the path does not exist. The exception is
-						// wrapped by the catch below, so a new file name must be in an existing
-						// directory to pass this check.
-						FileAttributes	attributes = System.IO.File.GetAttributes(strSavePath);
-						//Check if the string is a directory or a file
-						if ((attributes & FileAttributes.Directory) == FileAttributes.Directory)
+						//Check if the string is a directory or a file, which need not exist yet
+						if (System.IO.Directory.Exists(strSavePath))
 						{
 							activeDRDispatcher.RecordingPath = strSavePath;
 							activeDRDispatcher.RecordingName = "";
@@ -731,9 +730,8 @@ namespace DRAVEVIO.PCM.DRCON
 					// Check user input
 					if (( strSavePath != null )&& (!strSavePath.Equals("")))
 					{
-						FileAttributes	attributes = System.IO.File.GetAttributes(strSavePath);
-						//Check if the string is a directory or a file
-						if ((attributes & FileAttributes.Directory) == FileAttributes.Directory)
+						//Check if the string is a directory or a file, which need not exist yet
+						if (System.IO.Directory.Exists(strSavePath))
 						{
 							activeDRDispatcher.RecordingPath	= strSavePath;
 							activeDRDispatcher.RecordingName	= "";
@@ -823,8 +821,6 @@ namespace DRAVEVIO.PCM.DRCON
 					activeDRDispatcher.PCMDRJobReadyEventHandler = new PCMDRJobReadyEvent(JobReadyEventHandler);
 					activeDRDispatcher.PCMDRJobStatusEventHandler = new PCMDRJobStatusEvent(JobStatusHandler);
 					this.endSessionCalled = false;
-					// This overload is also called by RecordingSavedHandler on the callback
-					// thread, which starts a fresh session for the deletion.
 					this.drJobType = DRJobType.DeleteRecordingsNext;
 					activeDRDispatcher.DeleteRecordings(state);
 				}

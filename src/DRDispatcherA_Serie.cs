@@ -349,7 +349,7 @@ namespace DRAVEVIO.PCM.DRCON
 			bool isVLDialup = false;
 			try
 			{
-				isVLDialup = IsParentVLDialup(state.NavigatorStructureObject);
+				isVLDialup = IsParentVLDialup(nsoSelectedObject);
 			}
 			catch 
 			{};
@@ -1340,6 +1340,7 @@ namespace DRAVEVIO.PCM.DRCON
 			if(	(status != ParameterJobStatus.JobDone) && (status != ParameterJobStatus.InProgress) &&
 				(status != ParameterJobStatus.Terminated))
 			{
+				jobStatus = status;
 				readEvent.Set();
 				sendStatus(DRJobStatus.OtherError);
 			}
@@ -1373,8 +1374,8 @@ namespace DRAVEVIO.PCM.DRCON
 			if(status == ParameterJobStatus.JobDone)
 			{
 				// data[5] is M016 because of the order the read list was built in readInformation.
-				// A value of 0 leaves parameterTable unchanged and reports IEDBusy, but the waiter
-				// is still released with JobDone.
+				// A value of 0 leaves parameterTable unchanged and reports IEDBusy, and the waiter
+				// is released with Terminated, so that it reads nothing from the table.
 				if(int.Parse((string)(data[5].Value)) != 0)
 				{
 					for(i = 0; i < data.Length; i++)
@@ -1392,6 +1393,7 @@ namespace DRAVEVIO.PCM.DRCON
 				else
 				{
 					sendStatus(DRJobStatus.IEDBusy);
+					status = ParameterJobStatus.Terminated;
 				}
 			}
 			else
@@ -1569,10 +1571,14 @@ namespace DRAVEVIO.PCM.DRCON
 		}
 
 		/// <summary>
-		/// Dispose only drops references. The wait handles are not closed here.
+		/// Dispose closes the wait handles and drops references.
 		/// </summary>
 		public void Dispose()
 		{
+			readEvent?.Close();
+			restartReadEvent?.Close();
+			writeEvent?.Close();
+			fileEvent?.Close();
 			pdV247 = null;
 			pdV248 = null;
 			pdata = null;
@@ -1582,6 +1588,7 @@ namespace DRAVEVIO.PCM.DRCON
 			parameterTable = null;
 			header = null;
 			readEvent = null;
+			restartReadEvent = null;
 			writeEvent = null;
 			headerFile = null;
 			fileEvent = null;

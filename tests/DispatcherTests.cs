@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -38,11 +39,13 @@ namespace DRAVEVIO.PCM.DRCON.Tests
 		private NavigatorObject ied;
 		private IPCMDRDispatcher dispatcher = new DRCommDispatcherASerie();
 		private int deleteEvents, triggerEvents;
+		private List<string> uploadedIds = new List<string>();
 
 		public DispatcherTests()
 		{
 			dispatcher.onDeleteRecording += nso => deleteEvents++;
 			dispatcher.OnExecuteManualTrig += nso => triggerEvents++;
+			dispatcher.onUploadIEDRecording += (nso, id) => uploadedIds.Add(id);
 		}
 
 		//------------------------------------------------------------------
@@ -91,6 +94,10 @@ namespace DRAVEVIO.PCM.DRCON.Tests
 			Assert.Equal("60%", row["PostTriggeringTimeSetting"]);
 			Assert.Equal("Unit 7", row["StationId"]);
 			Assert.Equal("Relay 3", row["IEDName"]);
+
+			// The recording is gone: no values of the earlier list are reported
+			connect(null, "000M016=0");
+			Assert.Throws<PCMToolException>(() => dispatcher.GetAvailableRecordingsData(ied));
 		}
 
 		[Fact]
@@ -130,7 +137,13 @@ namespace DRAVEVIO.PCM.DRCON.Tests
 			string[] dat = File.ReadAllLines(Path.Combine(folder, "R7_1.dat"));
 			Assert.Equal(new[] { "1,0,453,28,57,85,0,1", "2,1000,905,0,0,0,1,0" }, dat);
 			Assert.Equal("0", relay.Read("000M016"));
-			Assert.Equal(1, deleteEvents);
+			Assert.Contains("1", uploadedIds);
+			Assert.Equal(0, deleteEvents);
+
+			// A save path naming a new file in an existing folder names the recording
+			connect(null);
+			dispatcher.UploadIEDRecordings(ied, Path.Combine(folder, "new.cfg"));
+			Assert.True(File.Exists(Path.Combine(folder, "new.dat")));
 
 			Assert.Throws<PCMToolException>(() => dispatcher.UploadIEDRecordings(ied, new ArrayList(), Path.Combine(folder, "missing", "x")));
 		}
