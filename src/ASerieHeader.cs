@@ -14,11 +14,11 @@ namespace DRAVEVIO.PCM.DRCON
 			//******************************************************************
 			// Implement variables here.
 			//******************************************************************
-			protected int			analogChannelTriggering;
 			/// <summary>
 			/// Raw header fields in host byte order, filled by Parse. Until Parse runs they are
 			/// zero, except triggeringExternal, which is -1.
 			/// </summary>
+			protected int			analogChannelTriggering;
 			protected int			digitalChannelTriggering;
 			protected int			triggeringExternal;
 			protected int			miscTriggering;
@@ -156,20 +156,20 @@ namespace DRAVEVIO.PCM.DRCON
                 //	What we are actually interested in is reading the rest bit by bit as values.
 			
                 // Move over the string info
-                short tempShort = reader.ReadInt16();				
+                reader.ReadInt16();				
 
                 // read Analog Channel Trigger masked word
                 analogChannelTriggering = System.Net.IPAddress.NetworkToHostOrder(reader.ReadInt16());
 
                 // Move over to the Digital Channel Trigger masked word
-                tempShort = reader.ReadInt16();				
+                reader.ReadInt16();				
                 // read Digital Channel Trigger masked word
                 digitalChannelTriggering = System.Net.IPAddress.NetworkToHostOrder(reader.ReadInt16());
 
                 // Move over to miscellaneous stuff
-                tempShort = reader.ReadInt16();
+                reader.ReadInt16();
                 // Skip the 1st byte
-                byte tempByte = reader.ReadByte();
+                reader.ReadByte();
 
                 //Following bits are available:
                 // 6:  Always set
@@ -179,7 +179,7 @@ namespace DRAVEVIO.PCM.DRCON
                 // 2:  Upload executed
                 // 1:  Record triggered
                 // 0:  External trigger active
-                miscTriggering = (int) (1 & reader.ReadByte());
+                miscTriggering = 1 & reader.ReadByte();
                 // Init triggeringExternal to -1
                 triggeringExternal = -1;
 
@@ -192,52 +192,52 @@ namespace DRAVEVIO.PCM.DRCON
                 }
 
                 // Move over to the Task measurements done in this Interval
-                tempShort = reader.ReadInt16();
+                reader.ReadInt16();
                 // Read the Task Samples
                 taskSamples = System.Net.IPAddress.NetworkToHostOrder(reader.ReadInt16());
 
                 // Move over to the Trigger Point
-                tempShort = reader.ReadInt16();
+                reader.ReadInt16();
                 // Read the Trigger Point
                 triggeringPoint = System.Net.IPAddress.NetworkToHostOrder(reader.ReadInt16());	
 
                 // Move over to Recording length 
-                tempShort = reader.ReadInt16();
+                reader.ReadInt16();
                 // Read the recording length
                 recordingLength = System.Net.IPAddress.NetworkToHostOrder(reader.ReadInt16());		
 
                 // Move over to the 1st byte of the trigger point time stamp
-                tempShort = reader.ReadInt16();
+                reader.ReadInt16();
 			
                 // The 1st byte is reserved for the saving errors, skip that
-                tempByte = reader.ReadByte();
+                reader.ReadByte();
                 // second is for extension recording
-                extensionRecording = (int) (1 & reader.ReadByte());
+                extensionRecording = 1 & reader.ReadByte();
 
                 // Timestamp bytes: hour and minute masked to 5 and 6 bits, then milliseconds as an
                 // unsigned word. For example 0x7530 = 30000 gives 30.000 seconds.
                 triggerPoint = new TimeStamp();
 
                 // read the time, data is in only 5 bits
-                triggerPoint.Hour = (int) (reader.ReadByte() & (byte) 0x1f);
+                triggerPoint.Hour = reader.ReadByte() & 0x1f;
                 // Only 6 bits for minutes
-                triggerPoint.Minutes = (int) (reader.ReadByte() & (byte) 0x3f);
+                triggerPoint.Minutes = reader.ReadByte() & 0x3f;
                 // Seconds are UInt16
                 UInt16 tempSeconds = (UInt16) System.Net.IPAddress.NetworkToHostOrder(reader.ReadInt16());
                 // Seconds are stored in milliseconds
-                triggerPoint.Seconds = (decimal) tempSeconds/(decimal) 1000.0;
+                triggerPoint.Seconds = tempSeconds / 1000m;
 			
                 // For the date we have first and byte
-                tempByte = reader.ReadByte();
+                reader.ReadByte();
                 // Last 7 bits for 2 digit year, so add to 2000
-                triggerPoint.Year = 2000 + (int) (reader.ReadByte() & (byte) 0x7f);
+                triggerPoint.Year = 2000 + (reader.ReadByte() & 0x7f);
                 // Last 4 bits for month
-                triggerPoint.Month = (int) (reader.ReadByte() & (byte) 0x0f);
+                triggerPoint.Month = reader.ReadByte() & 0x0f;
                 // Last 5 bits for Day
-                triggerPoint.Day = (int) (reader.ReadByte() & (byte) 0x1f);
+                triggerPoint.Day = reader.ReadByte() & 0x1f;
 
                 // Get The few unused words between 
-                tempShort = reader.ReadInt16();
+                reader.ReadInt16();
 
                 // 1st 2 Uint8 are reserved for VLF measuring analog channels 
                 usedAnalogChannels = IPAddress.NetworkToHostOrder(reader.ReadInt16());
