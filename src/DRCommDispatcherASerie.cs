@@ -102,17 +102,14 @@ namespace DRAVEVIO.PCM.DRCON
 			{
 				lock(this)
 				{
-					// A new delegate wrapping value is combined here. Removal also builds a new
-					// wrapper; it still matches the one added because delegate equality compares
-					// target and method.
-					manualTrigHandler += new ExecuteManualTrigHandler(value); 
+					manualTrigHandler += value; 
 				}
 			}
 			remove
 			{
 				lock(this)
 				{
-					manualTrigHandler -= new ExecuteManualTrigHandler(value);
+					manualTrigHandler -= value;
 				}
 			}
 		}
@@ -123,14 +120,14 @@ namespace DRAVEVIO.PCM.DRCON
 			{
 				lock(this)
 				{
-					clearLEDsHandler += new ClearLEDsHandler(value); 
+					clearLEDsHandler += value; 
 				}
 			}
 			remove
 			{
 				lock(this)
 				{
-					clearLEDsHandler -= new ClearLEDsHandler(value);
+					clearLEDsHandler -= value;
 				}
 			}
 		}
@@ -141,14 +138,14 @@ namespace DRAVEVIO.PCM.DRCON
 			{
 				lock(this)
 				{
-					deleteRecordingHandler += new DeleteRecordingHandler(value);
+					deleteRecordingHandler += value;
 				}
 			}
 			remove
 			{
 				lock(this)
 				{
-					deleteRecordingHandler -= new DeleteRecordingHandler(value);
+					deleteRecordingHandler -= value;
 				}
 			}
 		}
@@ -159,14 +156,14 @@ namespace DRAVEVIO.PCM.DRCON
 			{
 				lock(this)
 				{
-					uploadIEDRecordingHandler += new UploadIEDRecordingHandler(value);
+					uploadIEDRecordingHandler += value;
 				}
 			}
 			remove
 			{
 				lock(this)
 				{
-					uploadIEDRecordingHandler -= new UploadIEDRecordingHandler(value);
+					uploadIEDRecordingHandler -= value;
 				}
 			}
 		}
@@ -179,7 +176,6 @@ namespace DRAVEVIO.PCM.DRCON
 		//------------------------------------------------------------------
 		public DRCommDispatcherASerie()
 		{
-			activeDRDispatcher = null;
 			state	= null;
 			activeDRDispatcher = new DRDispatcherA_Serie();
 		}
@@ -555,7 +551,7 @@ namespace DRAVEVIO.PCM.DRCON
 					state.CommunicationWrapper.BeginSession(nsoSelectedObject, "127.0.0.1", "DRCommDispatcher", user);
 
 					// We're ready to do the manual triggering now.
-					// 6) Set up the event handler for status change.
+					// Set up the event handler for status change.
 					// This function would return when the operation is complete.
 					activeDRDispatcher.PCMDRJobStatusEventHandler = new PCMDRJobStatusEvent(JobStatusHandler);
 					// The flag and job type must be set before the dispatcher call, because its
@@ -614,7 +610,7 @@ namespace DRAVEVIO.PCM.DRCON
 					state.CommunicationWrapper.BeginSession(nsoSelectedObject, "127.0.0.1", "DRCommDispatcher", user);
 
 					// We're ready to clear the LEDs now.
-					// 6) Set up the event handler for status change.
+					// Set up the event handler for status change.
 					// This function would return when the operation is complete.
 					activeDRDispatcher.PCMDRJobReadyEventHandler = new PCMDRJobReadyEvent(JobReadyEventHandler);
 					activeDRDispatcher.PCMDRJobStatusEventHandler = new PCMDRJobStatusEvent(JobStatusHandler);
@@ -693,7 +689,7 @@ namespace DRAVEVIO.PCM.DRCON
 
 					// Start communication with the selected object.
 					state.NavigatorStructureObject	= nsoSelectedObject;
-					PCMReservationInfo	reservationInfo = state.CommunicationWrapper.BeginSession(nsoSelectedObject, "127.0.0.1", "DRCommDispatcher", user);
+					state.CommunicationWrapper.BeginSession(nsoSelectedObject, "127.0.0.1", "DRCommDispatcher", user);
 
 					// We're ready to upload the recordings now.
 					activeDRDispatcher.PCMDRJobReadyEventHandler = new PCMDRJobReadyEvent(JobReadyEventHandler);
@@ -752,10 +748,10 @@ namespace DRAVEVIO.PCM.DRCON
 
 					// Start communication with the selected object.
 					state.NavigatorStructureObject	= nsoSelectedObject;
-					PCMReservationInfo	reservationInfo = state.CommunicationWrapper.BeginSession(nsoSelectedObject, "127.0.0.1", "DRCommDispatcher", user);
+					state.CommunicationWrapper.BeginSession(nsoSelectedObject, "127.0.0.1", "DRCommDispatcher", user);
 
 					// We're ready to upload the recordings now.
-					// 6) Set up the event handler for status change.
+					// Set up the event handler for status change.
 					// This function would return when the operation is complete.
 					activeDRDispatcher.PCMDRJobReadyEventHandler = new PCMDRJobReadyEvent(JobReadyEventHandler);
 					activeDRDispatcher.PCMDRJobStatusEventHandler = new PCMDRJobStatusEvent(JobStatusHandler);
@@ -816,7 +812,7 @@ namespace DRAVEVIO.PCM.DRCON
 					state.CommunicationWrapper.BeginSession(nsoSelectedObject, "127.0.0.1", "DRCommDispatcher", user);
 
 					// We're ready to delete the recordings now.
-					// 6) Set up the event handler for status change.
+					// Set up the event handler for status change.
 					// This function would return when the operation is complete.
 					activeDRDispatcher.PCMDRJobReadyEventHandler = new PCMDRJobReadyEvent(JobReadyEventHandler);
 					activeDRDispatcher.PCMDRJobStatusEventHandler = new PCMDRJobStatusEvent(JobStatusHandler);
@@ -851,7 +847,7 @@ namespace DRAVEVIO.PCM.DRCON
 					state.CommunicationWrapper.BeginSession(nsoSelectedObject, "127.0.0.1", "DRCommDispatcher", user);
 
 					// We're ready to delete the recordings now.
-					// 6) Set up the event handler for status change.
+					// Set up the event handler for status change.
 					// This function would return when the operation is complete.
 					activeDRDispatcher.PCMDRJobReadyEventHandler = new PCMDRJobReadyEvent(JobReadyEventHandler);
 					activeDRDispatcher.PCMDRJobStatusEventHandler = new PCMDRJobStatusEvent(JobStatusHandler);
