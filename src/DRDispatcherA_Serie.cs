@@ -80,11 +80,9 @@ namespace DRAVEVIO.PCM.DRCON
 		/// <returns></returns>
 		public override int GetNumberOfRecordings(DRState state, ref bool boolPossiblyMore)
 		{
-			int retInt = 0;
 			this.State = state;
 			cw = state.CommunicationWrapper;
-			retInt = GetNumberOfRecordings(state.NavigatorStructureObject, ref boolPossiblyMore);
-			return retInt;
+			return GetNumberOfRecordings(state.NavigatorStructureObject, ref boolPossiblyMore);
 		}
 
 
@@ -576,11 +574,10 @@ namespace DRAVEVIO.PCM.DRCON
 
 			// Calculate the pre-triggering time
 
-			decimal numdPercent = (decimal)(100- int.Parse((string)parameterTable["000V240"]));
+			decimal numdPercent = 100- int.Parse((string)parameterTable["000V240"]);
 			int numSamples = System.Convert.ToInt32(parameterTable["000M011"].ToString());
 			int numFrequency = System.Convert.ToInt32(parameterTable["000M019"].ToString()); 
-			decimal duration = new decimal();
-			duration = System.Convert.ToDecimal(numSamples) / System.Convert.ToDecimal(numFrequency);
+			decimal duration = System.Convert.ToDecimal(numSamples) / System.Convert.ToDecimal(numFrequency);
 			decimal prerecording = numdPercent / 100 *  duration;
 			
 			// Calculate the total recording time
@@ -716,7 +713,7 @@ namespace DRAVEVIO.PCM.DRCON
 				digChannelsUsed[k] = byteChannelsUsed & checkByte[k];
 				if(digChannelsUsed[k] > 0)
 				{
-					numParameters ++;;
+					numParameters ++;
 				}
 			}
 
@@ -879,12 +876,11 @@ namespace DRAVEVIO.PCM.DRCON
 				// example, M011 = 1000 and M019 = 50 give a duration of 20. With V240 = 75, the
 				// pre-trigger time is 25% of 20 = 5, so the first sample is stamped 5 s before the
 				// trigger.
-				decimal numSamples = (decimal)( 100 - int.Parse((string)parameterTable["000V240"]) );  
-				int numFreq = System.Convert.ToInt32(parameterTable["000M011"].ToString());
-				int numM019 = System.Convert.ToInt32(parameterTable["000M019"].ToString()); 
-				decimal duration = new decimal();
-				duration = System.Convert.ToDecimal(numFreq) / System.Convert.ToDecimal(numM019);
-				decimal prerecording = numSamples / 100 *  duration;
+				decimal numdPercent = 100 - int.Parse((string)parameterTable["000V240"]);  
+				int numSamples = System.Convert.ToInt32(parameterTable["000M011"].ToString());
+				int numFrequency = System.Convert.ToInt32(parameterTable["000M019"].ToString()); 
+				decimal duration = System.Convert.ToDecimal(numSamples) / System.Convert.ToDecimal(numFrequency);
+				decimal prerecording = numdPercent / 100 *  duration;
 				// The trigger time is cloned before subtracting, so TriggerPointTimeStamp keeps
 				// the original value.
 				dateTime = trigTime.Clone();
@@ -988,8 +984,8 @@ namespace DRAVEVIO.PCM.DRCON
 					case 401:
 
 						// The hex raw value is multiplied by channelConstant (20·√2 ≈ 28.284) and
-						// rounded to int. For example, "0010" = 16 gives 452.5, which rounds to
-						// 452. Formats 401 and 402 are decoded the same way.
+						// rounded to int. For example, "0010" = 16 gives 452.55, which rounds to
+						// 453. Formats 401 and 402 are decoded the same way.
 						tmp = System.Convert.ToInt32(long.Parse(str, System.Globalization.NumberStyles.HexNumber) * channelConstant[channelCounter]);
 						comtrade.AddAnalogSample(channelCounter, tmp);
 						break;
@@ -1010,7 +1006,7 @@ namespace DRAVEVIO.PCM.DRCON
 			else
 			{
 				// Slot 4 of the cycle is the digital word, parsed as hex into a 16-bit value.
-				decodeDigitalSample((int)Int16.Parse(str, System.Globalization.NumberStyles.HexNumber));
+				decodeDigitalSample(Int16.Parse(str, System.Globalization.NumberStyles.HexNumber));
 			}
 			channelCounter ++;
 			if(channelCounter > 4) 
